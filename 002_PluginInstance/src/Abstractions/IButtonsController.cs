@@ -1,0 +1,15 @@
+using Resto.Front.Api;
+using Resto.Front.Api.UI;
+using System;
+
+namespace PluginInstance.Abstractions
+{
+    /// <summary>
+    /// Disposable so the menu button subscription can be released.
+    /// </summary>
+    internal interface IButtonsController : IDisposable
+    {
+        void CreateButtons();
+        void ShowPlguinSettings((IViewManager viewManager, IReceiptPrinter) tuple);
+    }
+}
