@@ -114,7 +114,7 @@ namespace Get.Front.SamplePlugin
                 LicenseType licenseType = DependencyInjectionHelper.GetService<ILicenseService>().TryCheckLicense(updaterVersion).GetAwaiter().GetResult();
                 // Unlicensed: the constructor returns without calling Shutdown, so _updater and
                 // _pluginInstanceHandler stay null.
-                if (licenseType == LicenseType.NoL)
+                if (licenseType == LicenseType.unlicensed)
                 {
                     _logger.Info("Cannot start plugin - unlicensed");
                     return;

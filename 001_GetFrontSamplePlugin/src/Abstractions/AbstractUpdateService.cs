@@ -163,7 +163,7 @@ namespace Get.Front.SamplePlugin.Abstractions
                     var licenseType = SamplePlugin.LicenseType;
                     var checkLicense = await DependencyInjectionHelper.GetScopedService<ILicenseService>().TryCheckLicense(_updaterVersion);
 
-                    if (checkLicense.Equals(LicenseType.NotLicense))
+                    if (checkLicense.Equals(LicenseType.unlicensed))
                     {
                         _logger.Info($"Cannot CheckAndUpdate - unlicensed");
                         return;

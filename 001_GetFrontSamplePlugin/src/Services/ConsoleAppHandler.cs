@@ -8,7 +8,6 @@ using Data.Extentions;
 using Resto.Front.Api;
 using Get.Front.SamplePlugin.Abstractions;
 using Get.Front.SamplePlugin.Helpers;
-using Resto.Front.Api.Attributes.JetBrains;
 using System;
 using System.IO;
 using System.Linq;

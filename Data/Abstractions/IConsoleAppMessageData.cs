@@ -1,0 +1,9 @@
+namespace Data.Abstractions
+{
+    /// <summary>
+    /// Тело сообщения приложения обновления плагинов
+    /// </summary>
+    public interface IConsoleAppMessageData
+    {
+    }
+}
