@@ -1,6 +1,10 @@
 using System;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using Data.Enums;
 using FrontHost;
+using Get.Front.SamplePlugin.Abstractions;
 using Get.Front.SamplePlugin.Helpers;
 using MonitoringServer;
 using Xunit;
@@ -16,20 +20,94 @@ namespace SamplePlugin.Tests
     {
         private static Server _server;
 
+        public static FrontContext Front { get; private set; }
+
         /// <summary>
         /// Sets PluginContext with FrontHost's services and starts MonitoringServer on the port of Settings.json.
         /// </summary>
         public static FrontContext StartFront()
         {
             var dataFolder = Path.Combine(Path.GetTempPath(), "SamplePluginTests");
-            var front = new FrontContext(dataFolder, "Get.Front.SamplePlugin");
+            Front = new FrontContext(dataFolder, "Get.Front.SamplePlugin");
             SettingsHelper.CheckAndOverrideSettings();
             if (_server == null)
             {
                 _server = new Server(new Uri(SettingsHelper.MonitoringServiceUrl).Port, Path.Combine(dataFolder, "Server"));
                 _server.Start();
             }
-            return front;
+            return Front;
+        }
+
+        /// <summary>
+        /// Behind the licence: the update service as ReInitialize(standard) joins it, with the given rules,
+        /// an empty repository and a plug-in folder without updater, instances or updates.
+        /// </summary>
+        public static IUpdateService StartUpdateService(params string[] rules)
+        {
+            StartFront();
+            foreach (var folder in Directory.GetDirectories(SettingsHelper.LocalPath).Where(x => Path.GetFileName(x).StartsWith("Update") || Path.GetFileName(x).StartsWith("Instance_")))
+                Directory.Delete(folder, true);
+            if (Directory.Exists(Path.Combine(_server.DataFolder, "repo")))
+                Directory.Delete(Path.Combine(_server.DataFolder, "repo"), true);
+            File.WriteAllText(Path.Combine(_server.DataFolder, "rules.json"), $"[{string.Join(",", rules)}]");
+
+            Get.Front.SamplePlugin.SamplePlugin.PluginId = Guid.NewGuid();
+            Get.Front.SamplePlugin.SamplePlugin.LicenseType = LicenseType.standard;
+            Get.Front.SamplePlugin.SamplePlugin.InstancePluginVersion = null;
+            SettingsHelper.IsNeedUpdateInstance = SettingsHelper.IsNeedUpdateMainPlugin = false;
+            DependencyInjectionHelper.ReInitialize(LicenseType.standard);
+            return DependencyInjectionHelper.GetService<IUpdateService>();
+        }
+
+        public static string UpdaterRule(string version, string minMain = "1.0.0.0", string maxMain = null, bool isPreview = false, bool depricated = false)
+        {
+            return $"{{\"Kind\":\"Updater\",\"Version\":\"{version}\",\"MinMainPluginVersion\":\"{minMain}\",\"MaxMainPluginVersion\":{(maxMain == null ? "null" : $"\"{maxMain}\"")},\"IsPreview\":{isPreview.ToString().ToLower()},\"Depricated\":{depricated.ToString().ToLower()}}}";
+        }
+
+        public static string InstanceRule(string version, string sdkVersion)
+        {
+            return $"{{\"Kind\":\"Instance\",\"Version\":\"{version}\",\"SdkVersion\":\"{sdkVersion}\"}}";
+        }
+
+        /// <summary>
+        /// Puts Updater_&lt;version&gt;.zip, made from the Updater build and a version.txt, into the repository.
+        /// </summary>
+        public static void AddUpdaterZip(string version)
+        {
+            var build = Path.Combine(RootPath, "stubs", "Updater", "bin", "Debug", "net48");
+            using var zip = CreateZip("updater", $"Updater_{version.Replace('.', '_')}.zip");
+            foreach (var file in Directory.GetFiles(build))
+                zip.CreateEntryFromFile(file, "Updater/" + Path.GetFileName(file));
+            using var writer = new StreamWriter(zip.CreateEntry("Updater/version.txt").Open());
+            writer.Write(version);
+        }
+
+        /// <summary>
+        /// Puts a zip into the repository (plugin or updater) with one text file of that name.
+        /// </summary>
+        public static void AddZip(string repository, string zipName, string fileName)
+        {
+            using var zip = CreateZip(repository, zipName);
+            using var writer = new StreamWriter(zip.CreateEntry(fileName).Open());
+            writer.Write(zipName);
+        }
+
+        public static ZipArchive CreateZip(string repository, string zipName)
+        {
+            var folder = Path.Combine(_server.DataFolder, "repo", repository);
+            Directory.CreateDirectory(folder);
+            return ZipFile.Open(Path.Combine(folder, zipName), ZipArchiveMode.Create);
+        }
+
+        public static string RootPath
+        {
+            get
+            {
+                var path = SettingsHelper.LocalPath;
+                while (!File.Exists(Path.Combine(path, "Get.Front.SamplePlugin.sln")))
+                    path = Path.GetDirectoryName(path);
+                return path;
+            }
         }
     }
 }

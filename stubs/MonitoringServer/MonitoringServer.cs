@@ -2,8 +2,10 @@
 // HttpListener bound to 127.0.0.1 that serves a data folder. The licence endpoint always refuses.
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace MonitoringServer
@@ -14,13 +16,14 @@ namespace MonitoringServer
 
         public Server(int port, string dataFolder)
         {
-            DataFolder = Path.GetFullPath(dataFolder);
+            DataFolder = Directory.CreateDirectory(dataFolder).FullName;
             Url = $"http://127.0.0.1:{port}";
             _listener.Prefixes.Add(Url + "/");
         }
 
         public string Url { get; }
         public string DataFolder { get; }
+        public string StartedInstanceVersion { get; private set; }
 
         public static int Main(string[] args)
         {
@@ -68,11 +71,38 @@ namespace MonitoringServer
                 var path = request.Url.AbsolutePath.TrimEnd('/');
                 Console.WriteLine($"[SERVER] {request.HttpMethod} {path}");
 
+                var plugin = Regex.Match(path, "^/api/v1/plugins/[^/]+/(.+)$");
+                var repo = Regex.Match(path, "^/repo/(plugin|updater)(/[^/]+)?$");
                 if (request.HttpMethod == "POST" && path == "/api/v1/license/check")
                 {
                     // The licence stand-in always refuses.
                     Console.WriteLine("[SERVER] Licence request refused: 403 Forbidden");
                     response.StatusCode = (int)HttpStatusCode.Forbidden;
+                }
+                else if (plugin.Success && plugin.Groups[1].Value == "repo/get")
+                {
+                    Write(response, $"{{\"DownloadPluginUrl\":\"{Url}/repo/plugin\",\"DownloadUpdaterUrl\":\"{Url}/repo/updater\"}}");
+                }
+                else if (plugin.Success && plugin.Groups[1].Value == "rules/get")
+                {
+                    WriteFile(response, Path.Combine(DataFolder, "rules.json"));
+                }
+                else if (plugin.Success && plugin.Groups[1].Value.StartsWith("version/set/"))
+                {
+                    StartedInstanceVersion = plugin.Groups[1].Value.Substring("version/set/".Length);
+                    Console.WriteLine($"[SERVER] Started instance version {StartedInstanceVersion}");
+                    // It is a licence answer too: the licence stand-in gives no licence.
+                    Write(response, "{\"Success\":true,\"LicenseType\":\"unlicensed\"}");
+                }
+                else if (repo.Success && !repo.Groups[2].Success)
+                {
+                    var folder = Path.Combine(DataFolder, "repo", repo.Groups[1].Value);
+                    var names = Directory.Exists(folder) ? Directory.GetFiles(folder, "*.zip").Select(x => $"\"{Path.GetFileName(x)}\"") : Enumerable.Empty<string>();
+                    Write(response, $"[{string.Join(",", names)}]");
+                }
+                else if (repo.Success)
+                {
+                    WriteFile(response, Path.Combine(DataFolder, "repo", repo.Groups[1].Value, repo.Groups[2].Value.Substring(1)));
                 }
                 else
                 {
@@ -91,6 +121,17 @@ namespace MonitoringServer
         {
             var bytes = Encoding.UTF8.GetBytes(json);
             response.ContentType = "application/json";
+            response.OutputStream.Write(bytes, 0, bytes.Length);
+        }
+
+        private static void WriteFile(HttpListenerResponse response, string path)
+        {
+            if (!File.Exists(path))
+            {
+                response.StatusCode = (int)HttpStatusCode.NotFound;
+                return;
+            }
+            var bytes = File.ReadAllBytes(path);
             response.OutputStream.Write(bytes, 0, bytes.Length);
         }
 

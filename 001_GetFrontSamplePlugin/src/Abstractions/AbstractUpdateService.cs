@@ -92,13 +92,12 @@ namespace Get.Front.SamplePlugin.Abstractions
             _pluginInstanceHamdler.OnInstanceStarted += OnInstanceStartedAsync;
 
             _subscriptions.Add(PluginContext.Notifications.CafeSessionClosing.Subscribe(CafeSessionClosing));
-            // _checkUpdateTimer is added as it stands at this moment; a timer assigned later, even
-            // inside TryInitExtended, is not in the list and is not disposed by Dispose. Null
-            // entries are skipped on dispose.
+            // TryInitExtended runs first, so a check timer it creates is in the list and Dispose stops
+            // it. Null entries are skipped on dispose.
+            TryInitExtended();
+
             _subscriptions.Add(_checkUpdateTimer);
             _subscriptions.Add(_inTimeUpdateTimer);
-
-            TryInitExtended();
 
             using var externalServiceClient = DependencyInjectionHelper.GetScopedService<IExternalServiceClient>();
 
