@@ -2,11 +2,13 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Threading.Tasks;
 using Data.Enums;
 using FrontHost;
 using Get.Front.SamplePlugin.Abstractions;
 using Get.Front.SamplePlugin.Helpers;
 using MonitoringServer;
+using Resto.Front.Api;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -21,6 +23,8 @@ namespace SamplePlugin.Tests
         private static Server _server;
 
         public static FrontContext Front { get; private set; }
+        public static Server Server => _server;
+        public static string InstanceConfigPath => Path.Combine(PluginContext.Integration.GetConfigsDirectoryPath(), "PluginInstance.Config.json");
 
         /// <summary>
         /// Sets PluginContext with FrontHost's services and starts MonitoringServer on the port of Settings.json.
@@ -57,6 +61,27 @@ namespace SamplePlugin.Tests
             SettingsHelper.IsNeedUpdateInstance = SettingsHelper.IsNeedUpdateMainPlugin = false;
             DependencyInjectionHelper.ReInitialize(LicenseType.standard);
             return DependencyInjectionHelper.GetService<IUpdateService>();
+        }
+
+        /// <summary>
+        /// Behind the licence, with TryInit done: puts the built instance into the plug-in folder's Instance
+        /// sub-folder and gives the instance handler as ReInitialize joins it.
+        /// </summary>
+        public static async Task<IPluginInstanceHandler> StartInstanceHandler(params string[] rules)
+        {
+            var updateService = StartUpdateService(new[] { UpdaterRule("1.0.0.0") }.Concat(rules).ToArray());
+            var build = Path.Combine(RootPath, "001_GetFrontSamplePlugin", "bin", "Debug", "net48", "Instance");
+            var instanceFolder = Directory.CreateDirectory(Path.Combine(SettingsHelper.LocalPath, "Instance")).FullName;
+            foreach (var file in Directory.GetFiles(build))
+            {
+                // Deleted first: a loaded file is replaced, not written over.
+                File.Delete(Path.Combine(instanceFolder, Path.GetFileName(file)));
+                File.Copy(file, Path.Combine(instanceFolder, Path.GetFileName(file)));
+            }
+            File.Delete(InstanceConfigPath);
+            AddUpdaterZip("1.0.0.0");
+            Assert.True(await updateService.TryInit());
+            return DependencyInjectionHelper.GetService<IPluginInstanceHandler>();
         }
 
         public static string UpdaterRule(string version, string minMain = "1.0.0.0", string maxMain = null, bool isPreview = false, bool depricated = false)

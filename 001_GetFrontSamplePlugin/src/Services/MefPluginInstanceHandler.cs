@@ -159,14 +159,13 @@ internal class MefPluginInstanceHandler : IPluginInstanceHandler, IDisposable
             return;
         }
 
-        // Init runs before handlers are attached, so events raised during Init reach no subscriber
-        // here.
+        // Handlers are attached before Init, so events raised during Init reach their subscribers.
         foreach (var instance in Instances)
         {
-            instance.Init();
             instance.OnRequestRebootFromInstance += OnRequestRebootFromInstance;
             instance.OnConfigChangedFromInstance += OnConfigChangedFromInstance;
             instance.OnNeedConfigInstance += OnNeedConfigInstance;
+            instance.Init();
         }
     }
 

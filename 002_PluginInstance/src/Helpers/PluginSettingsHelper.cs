@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Get.Component.PluginConfigManager;
 using Get.Component.PluginConfigManager.Events;
@@ -91,9 +92,16 @@ namespace PluginInstance.Helpers
                 ModifiedParameters.Clear();
             }
         }
+        /// <summary>
+        /// Writes this instance's entry of the configurations, when present, to its config file.
+        /// </summary>
         internal static void UpdateConfigFile(InstanceConfigurations updatedConfig)
         {
             PluginContext.Log.Info("UpdateConfigFile");
+            if (updatedConfig != null && updatedConfig.TryGetValue(StaticDataHelper.InstanceName, out var config))
+            {
+                File.WriteAllText(StaticDataHelper.ConfigPath, config);
+            }
         }
     }
 }
