@@ -43,10 +43,22 @@ namespace SamplePlugin.Tests
         }
 
         /// <summary>
+        /// Writes the server's settings: Settings.json, with one value replaced when given.
+        /// </summary>
+        public static void SetServerSettings(string oldValue = "{", string newValue = "{")
+        {
+            StartFront();
+            var settings = File.ReadAllText(Path.Combine(SettingsHelper.LocalPath, "Settings.json"));
+            File.WriteAllText(Path.Combine(_server.DataFolder, "settings.json"), settings.Replace(oldValue, newValue));
+        }
+
+        /// <summary>
         /// Behind the licence: the update service as ReInitialize(standard) joins it, with the given rules,
         /// an empty repository and a plug-in folder without updater, instances or updates.
         /// </summary>
-        public static IUpdateService StartUpdateService(params string[] rules)
+        public static IUpdateService StartUpdateService(params string[] rules) => StartUpdateService(LicenseType.standard, rules);
+
+        public static IUpdateService StartUpdateService(LicenseType licenseType, params string[] rules)
         {
             StartFront();
             foreach (var folder in Directory.GetDirectories(SettingsHelper.LocalPath).Where(x => Path.GetFileName(x).StartsWith("Update") || Path.GetFileName(x).StartsWith("Instance_")))
@@ -56,20 +68,25 @@ namespace SamplePlugin.Tests
             File.WriteAllText(Path.Combine(_server.DataFolder, "rules.json"), $"[{string.Join(",", rules)}]");
 
             Get.Front.SamplePlugin.SamplePlugin.PluginId = Guid.NewGuid();
-            Get.Front.SamplePlugin.SamplePlugin.LicenseType = LicenseType.standard;
+            Get.Front.SamplePlugin.SamplePlugin.LicenseType = licenseType;
             Get.Front.SamplePlugin.SamplePlugin.InstancePluginVersion = null;
             SettingsHelper.IsNeedUpdateInstance = SettingsHelper.IsNeedUpdateMainPlugin = false;
-            DependencyInjectionHelper.ReInitialize(LicenseType.standard);
-            return DependencyInjectionHelper.GetService<IUpdateService>();
+            DependencyInjectionHelper.ReInitialize(licenseType);
+            var updateService = DependencyInjectionHelper.GetService<IUpdateService>();
+            for (int i = 0; i < 100 && !updateService.IsInitialized; i++)
+                System.Threading.Thread.Sleep(50);
+            return updateService;
         }
 
         /// <summary>
         /// Behind the licence, with TryInit done: puts the built instance into the plug-in folder's Instance
         /// sub-folder and gives the instance handler as ReInitialize joins it.
         /// </summary>
-        public static async Task<IPluginInstanceHandler> StartInstanceHandler(params string[] rules)
+        public static Task<IPluginInstanceHandler> StartInstanceHandler(params string[] rules) => StartInstanceHandler(LicenseType.standard, rules);
+
+        public static async Task<IPluginInstanceHandler> StartInstanceHandler(LicenseType licenseType, params string[] rules)
         {
-            var updateService = StartUpdateService(new[] { UpdaterRule("1.0.0.0") }.Concat(rules).ToArray());
+            var updateService = StartUpdateService(licenseType, new[] { UpdaterRule("1.0.0.0") }.Concat(rules).ToArray());
             var build = Path.Combine(RootPath, "001_GetFrontSamplePlugin", "bin", "Debug", "net48", "Instance");
             var instanceFolder = Directory.CreateDirectory(Path.Combine(SettingsHelper.LocalPath, "Instance")).FullName;
             foreach (var file in Directory.GetFiles(build))

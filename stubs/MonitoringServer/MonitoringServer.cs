@@ -87,6 +87,20 @@ namespace MonitoringServer
                 {
                     WriteFile(response, Path.Combine(DataFolder, "rules.json"));
                 }
+                else if (plugin.Success && plugin.Groups[1].Value == "settings/get")
+                {
+                    WriteFile(response, Path.Combine(DataFolder, "settings.json"));
+                }
+                else if (plugin.Success && plugin.Groups[1].Value == "config/get")
+                {
+                    WriteFile(response, Path.Combine(DataFolder, "config.json"));
+                }
+                else if (request.HttpMethod == "POST" && plugin.Success && plugin.Groups[1].Value == "config/set")
+                {
+                    using (var reader = new StreamReader(request.InputStream))
+                        File.WriteAllText(Path.Combine(DataFolder, "config.json"), reader.ReadToEnd());
+                    Write(response, "{}");
+                }
                 else if (plugin.Success && plugin.Groups[1].Value.StartsWith("version/set/"))
                 {
                     StartedInstanceVersion = plugin.Groups[1].Value.Substring("version/set/".Length);

@@ -25,13 +25,22 @@ namespace Get.Front.SamplePlugin.Helpers
         }
 
         /// <summary>
-        /// Rebuilds the container for the licence type, adding the update service and the instance handler.
+        /// Rebuilds the container for the licence type, adding the update service and the instance handler:
+        /// the extended licence updates through the server, every other type through the repository.
         /// </summary>
         public static void ReInitialize(LicenseType licenseType)
         {
             var serviceCollection = CreateServiceCollection();
-            serviceCollection.AddSingleton<IPluginInstanceHandler, MefPluginInstanceHandler>()
-                    .AddSingleton<IUpdateService, RepositoryAutoUpdateService>();
+            serviceCollection.AddSingleton<IPluginInstanceHandler, MefPluginInstanceHandler>();
+            if (licenseType == LicenseType.extended)
+            {
+                serviceCollection.AddSingleton<IServerConnector, ServerConnector>()
+                        .AddSingleton<IUpdateService, ServerUpdateService>();
+            }
+            else
+            {
+                serviceCollection.AddSingleton<IUpdateService, RepositoryAutoUpdateService>();
+            }
 
             _serviceProvider = serviceCollection.BuildServiceProvider();
         }

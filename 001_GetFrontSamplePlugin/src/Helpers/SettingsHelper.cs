@@ -66,7 +66,10 @@ namespace Get.Front.SamplePlugin.Helpers
             OverrideSettings(File.ReadAllText(Path.Combine(LocalPath, SettingsFileName)));
         }
 
-        private static void OverrideSettings(string json)
+        /// <summary>
+        /// Overrides the settings with the values of a JSON text of Settings.json's keys.
+        /// </summary>
+        public static void OverrideSettings(string json)
         {
             var settings = JsonSerializer.Deserialize<SettingsFile>(json, JsonHelper.JsonSerializerOptions);
 
