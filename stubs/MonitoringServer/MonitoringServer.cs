@@ -118,6 +118,10 @@ namespace MonitoringServer
                 {
                     WriteFile(response, Path.Combine(DataFolder, "repo", repo.Groups[1].Value, repo.Groups[2].Value.Substring(1)));
                 }
+                else if (request.HttpMethod == "POST" && path == "/upload")
+                {
+                    StoreFiles(request);
+                }
                 else
                 {
                     response.StatusCode = (int)HttpStatusCode.NotFound;
@@ -136,6 +140,48 @@ namespace MonitoringServer
             var bytes = Encoding.UTF8.GetBytes(json);
             response.ContentType = "application/json";
             response.OutputStream.Write(bytes, 0, bytes.Length);
+        }
+
+        /// <summary>
+        /// Stores each file of a multipart/form-data body in the uploads folder of the data folder.
+        /// </summary>
+        private void StoreFiles(HttpListenerRequest request)
+        {
+            var boundary = Encoding.ASCII.GetBytes("--" + request.ContentType.Split(new[] { "boundary=" }, StringSplitOptions.None)[1].Trim('"'));
+            var folder = Directory.CreateDirectory(Path.Combine(DataFolder, "uploads")).FullName;
+            using var body = new MemoryStream();
+            request.InputStream.CopyTo(body);
+            var data = body.ToArray();
+
+            for (var start = IndexOf(data, boundary, 0); start >= 0;)
+            {
+                var next = IndexOf(data, boundary, start + boundary.Length);
+                var headersEnd = IndexOf(data, Encoding.ASCII.GetBytes("\r\n\r\n"), start);
+                if (next < 0 || headersEnd < 0 || headersEnd > next)
+                    break;
+                var fileName = Regex.Match(Encoding.UTF8.GetString(data, start, headersEnd - start), "filename=\"?([^\";\r\n]+)");
+                if (fileName.Success)
+                {
+                    var content = new byte[next - 2 - (headersEnd + 4)];
+                    Array.Copy(data, headersEnd + 4, content, 0, content.Length);
+                    File.WriteAllBytes(Path.Combine(folder, Path.GetFileName(fileName.Groups[1].Value)), content);
+                    Console.WriteLine($"[SERVER] Stored uploaded file '{fileName.Groups[1].Value}' ({content.Length} bytes)");
+                }
+                start = next;
+            }
+        }
+
+        private static int IndexOf(byte[] data, byte[] pattern, int start)
+        {
+            for (var i = start; i <= data.Length - pattern.Length; i++)
+            {
+                var j = 0;
+                while (j < pattern.Length && data[i + j] == pattern[j])
+                    j++;
+                if (j == pattern.Length)
+                    return i;
+            }
+            return -1;
         }
 
         private static void WriteFile(HttpListenerResponse response, string path)

@@ -450,14 +450,14 @@ namespace Get.Front.SamplePlugin.Services
         {
             fullPath = Path.GetFullPath(fullPath);
 
-            if (fullPath.StartsWith(_pluginPath, StringComparison.OrdinalIgnoreCase))
+            if (fullPath.StartsWith(ResolvePathName(_pluginPath), StringComparison.OrdinalIgnoreCase))
             {
                 return false;
             }
-            else if (fullPath.StartsWith(_cashServerPath, StringComparison.OrdinalIgnoreCase))
+            else if (fullPath.StartsWith(ResolvePathName(_cashServerPath), StringComparison.OrdinalIgnoreCase))
             {
-                if (fullPath.StartsWith(_pluginConfigPath, StringComparison.OrdinalIgnoreCase)
-                    || fullPath.StartsWith(_pluginEntitiesStoragePath, StringComparison.OrdinalIgnoreCase))
+                if (fullPath.StartsWith(ResolvePathName(_pluginConfigPath), StringComparison.OrdinalIgnoreCase)
+                    || fullPath.StartsWith(ResolvePathName(_pluginEntitiesStoragePath), StringComparison.OrdinalIgnoreCase))
                 {
                     return false;
                 }
