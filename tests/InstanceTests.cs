@@ -64,13 +64,11 @@ namespace SamplePlugin.Tests
                 { "PluginInstance", "{\"Pin\":\"12a4\",\"FullLog\":{\"Text\":\"True\",\"Key\":\"0\"}}" }
             };
             handler.TryStartInstance();
-            var settings = ((MefPluginInstanceHandler)handler).Instances.Single().GetType().Assembly.GetType("PluginInstance.Helpers.PluginSettingsHelper");
-            object Read(string name) => settings.GetProperty(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
 
-            Assert.Equal("12344321", Read("Pin"));
+            Assert.Equal("12344321", ReadInstanceSetting(handler, "Pin"));
             Assert.Contains("ERROR: The PIN in the plug-in's settings is not a number: the default PIN is used", Front.Operations.Messages);
-            Assert.True((bool)Read("FullLog"));
-            Assert.False((bool)Read("IsMainTerminal"));
+            Assert.True((bool)ReadInstanceSetting(handler, "FullLog"));
+            Assert.False((bool)ReadInstanceSetting(handler, "IsMainTerminal"));
         }
 
         [Fact]

@@ -1,13 +1,11 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Data.Enums;
 using Get.Front.SamplePlugin.Abstractions;
 using Get.Front.SamplePlugin.Dtos;
 using Get.Front.SamplePlugin.Helpers;
-using Get.Front.SamplePlugin.Services;
 using Xunit;
 using static SamplePlugin.Tests.TestHost;
 
@@ -51,8 +49,7 @@ namespace SamplePlugin.Tests
             handler.TryStartInstance();
 
             Assert.Equal("{\"Pin\":\"1111\"}", File.ReadAllText(InstanceConfigPath));
-            var settings = ((MefPluginInstanceHandler)handler).Instances.Single().GetType().Assembly.GetType("PluginInstance.Helpers.PluginSettingsHelper");
-            Assert.Equal("1111", settings.GetProperty("Pin", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null));
+            Assert.Equal("1111", ReadInstanceSetting(handler, "Pin"));
         }
 
         [Fact]

@@ -7,6 +7,7 @@ using Data.Enums;
 using FrontHost;
 using Get.Front.SamplePlugin.Abstractions;
 using Get.Front.SamplePlugin.Helpers;
+using Get.Front.SamplePlugin.Services;
 using MonitoringServer;
 using Resto.Front.Api;
 using Xunit;
@@ -99,6 +100,15 @@ namespace SamplePlugin.Tests
             AddUpdaterZip("1.0.0.0");
             Assert.True(await updateService.TryInit());
             return DependencyInjectionHelper.GetService<IPluginInstanceHandler>();
+        }
+
+        /// <summary>
+        /// Reads a setting of the loaded instance (its PluginSettingsHelper) as the instance reads it.
+        /// </summary>
+        public static object ReadInstanceSetting(IPluginInstanceHandler handler, string name)
+        {
+            var settings = ((MefPluginInstanceHandler)handler).Instances.Single().GetType().Assembly.GetType("PluginInstance.Helpers.PluginSettingsHelper");
+            return settings.GetProperty(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
         }
 
         public static string UpdaterRule(string version, string minMain = "1.0.0.0", string maxMain = null, bool isPreview = false, bool depricated = false)
