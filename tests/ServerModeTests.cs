@@ -64,7 +64,7 @@ namespace SamplePlugin.Tests
             Assert.True(await updateService.TryInit());
 
             File.WriteAllText(Path.Combine(Server.DataFolder, "rules.json"), $"[{UpdaterRule("1.0.0.0")},{UpdaterRule("1.0.0.1")}]");
-            for (int i = 0; i < 50 && !Front.Log.Lines.Contains("[INFO] CheckAndUpdate"); i++)
+            for (int i = 0; i < 50 && !(rulesChanged && Front.Log.Lines.Contains("[INFO] CheckAndUpdate")); i++)
                 Thread.Sleep(100);
             Assert.True(rulesChanged);
             Assert.Contains("[INFO] CheckAndUpdate", Front.Log.Lines);
