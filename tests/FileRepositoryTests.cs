@@ -74,7 +74,7 @@ namespace SamplePlugin.Tests
 
                 CreateSparse(Path.Combine(logs, "first.log"), 101 * MegaByte);
                 CreateSparse(Path.Combine(logs, "second.log"), 101 * MegaByte);
-                var files = new List<string> { "cashServer/Logs/first.log", "cashServer/Logs/second.log", "cashServer/Logs/small.txt" };
+                var files = new List<string> { "cashServer/Logs/first.log", "cashServer/Logs/second.log", "cashServer/Logs/small.txt", "cashServer/Logs/gone.txt" };
                 Assert.True(await repository.SendFilesAsync(Server.Url + "/upload", files));
                 Assert.Equal(2, Directory.GetFiles(uploads, "Files_*.zip").Length);
                 Assert.False(await repository.SendFilesAsync(Server.Url + "/missing", files));

@@ -97,6 +97,7 @@ namespace PluginInstance
 			// registration would throw here.
 			var buttons = (ButtonsService)DependencyInjectionHelper.GetService<IButtonsController>();
 			buttons.CreateButtons();
+			_subscriptions.Add(buttons);
 			var config = (ConfigService)DependencyInjectionHelper.GetService<IPluginConfig>();
 			config.Initialize();
 			#endregion
@@ -120,7 +121,7 @@ namespace PluginInstance
 		}
 		public void Dispose()
 		{
-			// Disposes only what is in _subscriptions, which nothing in this class adds to.
+			// Disposes what is in _subscriptions: the buttons service, which removes its menu button.
 			_subscriptions.ForEach(s => s?.Dispose());
 		}
 	}

@@ -242,7 +242,7 @@ namespace Get.Front.SamplePlugin.Abstractions
                 // the timer does not start the main update a second time.
                 SettingsHelper.IsNeedUpdateMainPlugin = false;
 
-                _logger.Info($"StartUpdateMainPlugin result '{result.Success}'");
+                _logger.Info($"StartUpdateMainPlugin result '{result?.Success}'");
             }
             catch (Exception e)
             {
@@ -330,11 +330,14 @@ namespace Get.Front.SamplePlugin.Abstractions
                             return;
                         }
                     // Keeps polling every 30 seconds until all cafe sessions are closed, then
-                    // falls through to the update step below.
+                    // stops the timer and falls through to the update step below.
                     case "CafeSessionClosed":
                         {
                             if (PluginContext.Operations.IsAllCafeSessionsClosed())
+                            {
+                                (updateService as AbstractUpdateService)?._cafeSessionCloseUpdateTimer?.Dispose();
                                 break;
+                            }
 
                             return;
                         }
@@ -407,8 +410,8 @@ namespace Get.Front.SamplePlugin.Abstractions
             if (!SettingsHelper.UpdateWhenCafeSassionClosed)
                 return;
 
-            // Each closing session adds one more 30-second timer to the list; timers from earlier
-            // closings are not stopped here.
+            // A 30-second timer from an earlier closing is stopped before the new one starts.
+            _cafeSessionCloseUpdateTimer?.Dispose();
             _subscriptions.Add(_cafeSessionCloseUpdateTimer =
                 new Timer(UpdateTimerEvent, "CafeSessionClosed", TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(30)));
         }

@@ -96,7 +96,7 @@ namespace Get.Front.SamplePlugin.Services
 
             // For multiple files
             var existingFullFilesNames = filesFullNames
-                .Select(ResolveFullFileName)
+                .Select(ResolvePathName)
                 .Where(File.Exists)
                 .ToList();
 
@@ -212,8 +212,9 @@ namespace Get.Front.SamplePlugin.Services
         private async Task<bool> ProcessAndSendFilesAsZip(string url, List<string> filesFullNames, string zipArName)
         {
             string zipFilePath = string.Empty;
-            // A fresh GUID directory per call keeps the files of concurrent batches apart.
-            var tempDirectory = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            // A fresh GUID directory per call keeps the files and the archive of concurrent batches apart.
+            var workDirectory = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            var tempDirectory = Path.Combine(workDirectory, "Files");
 
             try
             {
@@ -223,8 +224,10 @@ namespace Get.Front.SamplePlugin.Services
                 // Copy files to temp directory
                 foreach (var fileFullName in filesFullNames)
                 {
-                    // Files with the same name from different folders overwrite each other here.
+                    // A name already taken by a file from another folder gets a number, e.g. a_1.txt.
                     var destPath = Path.Combine(tempDirectory, Path.GetFileName(fileFullName));
+                    for (int i = 1; File.Exists(destPath); i++)
+                        destPath = Path.Combine(tempDirectory, $"{Path.GetFileNameWithoutExtension(fileFullName)}_{i}{Path.GetExtension(fileFullName)}");
 
                     try
                     {
@@ -247,7 +250,7 @@ namespace Get.Front.SamplePlugin.Services
                 }
 
                 // The archive is placed outside tempDirectory so it is not among its own inputs.
-                zipFilePath = Path.Combine(Path.GetTempPath(), zipArName);
+                zipFilePath = Path.Combine(workDirectory, zipArName);
 
                 // Create zip archive with retry logic for locked files
                 if (!await CreateZipArchive(tempDirectory, zipFilePath))
@@ -266,7 +269,7 @@ namespace Get.Front.SamplePlugin.Services
             finally
             {
                 // Cleanup
-                Cleanup(tempDirectory, zipFilePath);
+                Cleanup(workDirectory, zipFilePath);
             }
         }
 
@@ -317,10 +320,10 @@ namespace Get.Front.SamplePlugin.Services
 
                 var fileContent = new StreamContent(fileStream);
                 // Set explicitly on the file part before it is added to the form.
-                fileContent.Headers.ContentType = MediaTypeHeaderValue.Parse("multipart/form-data");
+                fileContent.Headers.ContentType = MediaTypeHeaderValue.Parse("application/octet-stream");
                 formData.Add(fileContent, "file", Path.GetFileName(filePath));
 
-                var response = await _httpClient.PostAsync(url, formData);
+                using var response = await _httpClient.PostAsync(url, formData);
 
                 if (response.IsSuccessStatusCode)
                 {

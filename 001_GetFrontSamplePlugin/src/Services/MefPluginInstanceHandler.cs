@@ -14,6 +14,7 @@ using System.ComponentModel.Composition.Hosting;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reactive.Disposables;
 using System.Reflection;
 
 namespace Get.Front.SamplePlugin.Services;
@@ -133,7 +134,7 @@ internal class MefPluginInstanceHandler : IPluginInstanceHandler, IDisposable
     {
         // Dependencies of the instance that the default probing misses are resolved from the
         // chosen instance folder; returning null lets the runtime keep searching.
-        AppDomain.CurrentDomain.AssemblyResolve += (sender, args) =>
+        ResolveEventHandler assemblyResolve = (sender, args) =>
         {
             var assemblyName = new AssemblyName(args.Name);
             var path = Path.Combine(InstancePath, assemblyName.Name + ".dll");
@@ -143,6 +144,7 @@ internal class MefPluginInstanceHandler : IPluginInstanceHandler, IDisposable
             }
             return Assembly.LoadFile(path);
         };
+        AppDomain.CurrentDomain.AssemblyResolve += assemblyResolve;
         _logger.Info($"Using instsnce[{maxVersionAssembly.Value}] from '{Path.GetFileName(InstancePath)}'");
 
         // Only the selected folder is cataloged, so parts from older instance folders are not
@@ -150,9 +152,10 @@ internal class MefPluginInstanceHandler : IPluginInstanceHandler, IDisposable
         _catalog = new AggregateCatalog(new DirectoryCatalog(maxVersionAssembly.Key));
         _container = new CompositionContainer(_catalog);
         AttributedModelServices.ComposeParts(_container, this);
-        // Container and catalog are disposed with the handler.
+        // Container and catalog are disposed with the handler, then the resolver is detached.
         _subscriptions.Add(_container);
         _subscriptions.Add(_catalog);
+        _subscriptions.Add(Disposable.Create(() => AppDomain.CurrentDomain.AssemblyResolve -= assemblyResolve));
 
         if (Instances == null)
         {

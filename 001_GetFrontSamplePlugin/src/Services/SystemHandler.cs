@@ -267,8 +267,9 @@ public class SystemHandler : ISystemHandler
         try
         {
             string temperature = "";
-            var searcher = new ManagementObjectSearcher("root\\WMI", "SELECT * FROM MSAcpi_ThermalZoneTemperature");
-            foreach (ManagementObject obj in searcher.Get())
+            using var searcher = new ManagementObjectSearcher("root\\WMI", "SELECT * FROM MSAcpi_ThermalZoneTemperature");
+            using var results = searcher.Get();
+            foreach (ManagementObject obj in results)
             {
                 // The value is in tenths of kelvin: 3032 becomes (3032 - 2732) / 10 = 30.0 °C.
                 double currentTemp = (Convert.ToDouble(obj["CurrentTemperature"]) - 2732) / 10.0;

@@ -81,8 +81,18 @@ internal class ServerUpdateService : AbstractUpdateService, IUpdateService
         e.Config = Task.Run(_serverConnector.GetConfig).GetAwaiter().GetResult();
     }
 
+    /// <summary>
+    /// async void as well: a failed send is caught and logged here.
+    /// </summary>
     private async void OnConfigChangedFromInstance(object sender, InstanceConfigurations newConfig)
     {
-        await _serverConnector.SendUpdatedConfig(newConfig);
+        try
+        {
+            await _serverConnector.SendUpdatedConfig(newConfig);
+        }
+        catch (Exception ex)
+        {
+            _logger.Error(ex);
+        }
     }
 }
