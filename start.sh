@@ -5,7 +5,7 @@ set -e
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
 dotnet build -nologo -v q Get.Front.SamplePlugin.sln > /dev/null
-PLUGIN=001_GetFrontSamplePlugin/bin/Debug/net48
+PLUGIN=Get.Front.SamplePlugin/bin/Debug/net48
 DATA=$(mktemp -d)
 cp -r stubs/MonitoringServer/data/. "$DATA"
 mono stubs/MonitoringServer/bin/Debug/net48/MonitoringServer.exe 5080 "$DATA" &

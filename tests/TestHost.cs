@@ -88,7 +88,7 @@ namespace SamplePlugin.Tests
         public static async Task<IPluginInstanceHandler> StartInstanceHandler(LicenseType licenseType, params string[] rules)
         {
             var updateService = StartUpdateService(licenseType, new[] { UpdaterRule("1.0.0.0") }.Concat(rules).ToArray());
-            var build = Path.Combine(RootPath, "001_GetFrontSamplePlugin", "bin", "Debug", "net48", "Instance");
+            var build = Path.Combine(RootPath, "Get.Front.SamplePlugin", "bin", "Debug", "net48", "Instance");
             var instanceFolder = Directory.CreateDirectory(Path.Combine(SettingsHelper.LocalPath, "Instance")).FullName;
             foreach (var file in Directory.GetFiles(build))
             {
