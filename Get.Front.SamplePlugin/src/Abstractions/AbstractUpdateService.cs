@@ -28,7 +28,7 @@ namespace Get.Front.SamplePlugin.Abstractions
         /// <summary>
         /// Обработчик плагина
         /// </summary>
-        protected IPluginInstanceHandler _pluginInstanceHamdler;
+        protected IPluginInstanceHandler _pluginInstanceHandler;
 
         /// <summary>
         /// Обработчик приложения обновления плагинов
@@ -86,10 +86,10 @@ namespace Get.Front.SamplePlugin.Abstractions
         /// <returns>Возможность инициализировать сервис</returns>
         public async Task<bool> TryInit()
         {
-            // TryInit must run before anything that reads _pluginInstanceHamdler, since it is only
+            // TryInit must run before anything that reads _pluginInstanceHandler, since it is only
             // assigned here.
-            _pluginInstanceHamdler = DependencyInjectionHelper.GetService<IPluginInstanceHandler>();
-            _pluginInstanceHamdler.OnInstanceStarted += OnInstanceStartedAsync;
+            _pluginInstanceHandler = DependencyInjectionHelper.GetService<IPluginInstanceHandler>();
+            _pluginInstanceHandler.OnInstanceStarted += OnInstanceStartedAsync;
 
             _subscriptions.Add(PluginContext.Notifications.CafeSessionClosing.Subscribe(CafeSessionClosing));
             // TryInitExtended runs first, so a check timer it creates is in the list and Dispose stops
@@ -315,14 +315,14 @@ namespace Get.Front.SamplePlugin.Abstractions
         {
             try
             {
-                var sateStr = state as string;
+                var stateStr = state as string;
 
-                if (sateStr == null)
+                if (stateStr == null)
                     return;
 
                 var updateService = DependencyInjectionHelper.GetService<IUpdateService>();
 
-                switch (sateStr)
+                switch (stateStr)
                 {
                     case "CheckSettings":
                         {

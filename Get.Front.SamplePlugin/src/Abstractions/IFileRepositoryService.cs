@@ -29,8 +29,8 @@ namespace Get.Front.SamplePlugin.Abstractions
         /// Отправить файлы
         /// </summary>
         /// <param name="url">Адрес получателя файлов</param>
-        /// <param name="filesFillNames">Пути до файлов</param>
+        /// <param name="filesFullNames">Пути до файлов</param>
         /// <returns>Результат отправки</returns>
-        Task<bool> SendFilesAsync(string url, List<string> filesFillNames);
+        Task<bool> SendFilesAsync(string url, List<string> filesFullNames);
     }
 }

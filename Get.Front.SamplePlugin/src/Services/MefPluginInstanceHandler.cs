@@ -74,7 +74,7 @@ internal class MefPluginInstanceHandler : IPluginInstanceHandler, IDisposable
     public KeyValuePair<string, Version>? GetMaxVersionInstanceInfo()
     {
         KeyValuePair<string, Version>? maxVersionAssembly = null;
-        var _dllFiles = new List<string>();
+        var dllFiles = new List<string>();
 
         // Only subfolders of LocalPath whose name contains "instance", case-insensitively, are
         // scanned.
@@ -86,10 +86,10 @@ internal class MefPluginInstanceHandler : IPluginInstanceHandler, IDisposable
 
         foreach (var folder in folders)
         {
-            _dllFiles.AddRange(Directory.GetFiles(folder, "*.dll"));
+            dllFiles.AddRange(Directory.GetFiles(folder, "*.dll"));
         }
 
-        foreach (var assembly in _dllFiles)
+        foreach (var assembly in dllFiles)
         {
             try
             {

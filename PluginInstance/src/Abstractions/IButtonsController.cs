@@ -10,6 +10,6 @@ namespace PluginInstance.Abstractions
     internal interface IButtonsController : IDisposable
     {
         void CreateButtons();
-        void ShowPlguinSettings((IViewManager viewManager, IReceiptPrinter) tuple);
+        void ShowPluginSettings((IViewManager viewManager, IReceiptPrinter) tuple);
     }
 }

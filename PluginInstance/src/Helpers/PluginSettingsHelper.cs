@@ -17,7 +17,7 @@ namespace PluginInstance.Helpers
         /// <summary>
         /// Order matters: Last() gives the "False" option used as the default for boolean settings.
         /// </summary>
-        internal static List<ConfigOption> DefalutlChooserForBoolean => new List<ConfigOption>
+        internal static List<ConfigOption> DefaultChooserForBoolean => new List<ConfigOption>
         {
             new ConfigOption(true.ToString(), "0"),
             new ConfigOption(false.ToString(), "1"),

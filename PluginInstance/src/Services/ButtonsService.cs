@@ -26,11 +26,11 @@ namespace PluginInstance.Services
         {
             this._subs = new CompositeDisposable
             {
-                PluginContext.Operations.AddButtonToPluginsMenu($"{ StaticDataHelper.InstanceName}: {Resources.Settings}", ShowPlguinSettings)
+                PluginContext.Operations.AddButtonToPluginsMenu($"{ StaticDataHelper.InstanceName}: {Resources.Settings}", ShowPluginSettings)
             };
         }
 
-        public void ShowPlguinSettings((IViewManager viewManager, IReceiptPrinter) tuple)
+        public void ShowPluginSettings((IViewManager viewManager, IReceiptPrinter) tuple)
         {
             try
             {
@@ -38,8 +38,8 @@ namespace PluginInstance.Services
 
                 // Both boolean parameters get the True/False choices each time before the editor
                 // opens.
-                var defaultLogs = configService.ConfigManager.GetAllParameters<IBaseParameter>().Where(x => x.Name.Equals(StaticDataHelper.FullLogParamName) || x.Name.Equals(StaticDataHelper.MainTerminalParamName)).ToList();
-                defaultLogs.ForEach(x => x.SelectionOptions = PluginSettingsHelper.DefalutlChooserForBoolean);
+                var booleanParameters = configService.ConfigManager.GetAllParameters<IBaseParameter>().Where(x => x.Name.Equals(StaticDataHelper.FullLogParamName) || x.Name.Equals(StaticDataHelper.MainTerminalParamName)).ToList();
+                booleanParameters.ForEach(x => x.SelectionOptions = PluginSettingsHelper.DefaultChooserForBoolean);
 
                 // CheckModifiedParams is called right after this returns, relying on
                 // OnConfigurationChanged having filled ModifiedParameters during the edit.

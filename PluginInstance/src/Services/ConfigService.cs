@@ -25,8 +25,8 @@ namespace PluginInstance.Services
             this._logger = log;
             this.Pin = new ConfigParameter<string>(StaticDataHelper.PinParamName, StaticDataHelper.DefaultPin);
             // FullLog and IsMainTerminal both default to the last boolean option, which is false.
-            this.FullLog = new ConfigParameter<ConfigOption>(StaticDataHelper.FullLogParamName, PluginSettingsHelper.DefalutlChooserForBoolean.Last());
-            this.IsMainTerminal = new ConfigParameter<ConfigOption>(StaticDataHelper.MainTerminalParamName, PluginSettingsHelper.DefalutlChooserForBoolean.Last());
+            this.FullLog = new ConfigParameter<ConfigOption>(StaticDataHelper.FullLogParamName, PluginSettingsHelper.DefaultChooserForBoolean.Last());
+            this.IsMainTerminal = new ConfigParameter<ConfigOption>(StaticDataHelper.MainTerminalParamName, PluginSettingsHelper.DefaultChooserForBoolean.Last());
         }
         /// <summary>
         /// ConfigManager is null until this runs; settings properties reading it before then fail.

@@ -44,7 +44,7 @@ internal class RepositoryAutoUpdateService : AbstractUpdateService, IUpdateServi
     protected override async Task<SetStartedInstanceResponse> SendStartedInstanceVersionAsync()
     {
         using var externalServiceClient = DependencyInjectionHelper.GetScopedService<IExternalServiceClient>();
-        var url = $"{SettingsHelper.MonitoringServiceUrl}/api/v1/plugins/{SamplePlugin.PluginId}/version/set/{_pluginInstanceHamdler.InstanceVersion}";
+        var url = $"{SettingsHelper.MonitoringServiceUrl}/api/v1/plugins/{SamplePlugin.PluginId}/version/set/{_pluginInstanceHandler.InstanceVersion}";
         var response = await externalServiceClient.Get<SetStartedInstanceResponse>(url);
         return response;
     }

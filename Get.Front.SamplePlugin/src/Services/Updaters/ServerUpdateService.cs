@@ -32,15 +32,15 @@ internal class ServerUpdateService : AbstractUpdateService, IUpdateService
 
     protected override void TryInitExtended()
     {
-        _pluginInstanceHamdler.OnNeedConfigInstance += OnNeedConfigInstance;
+        _pluginInstanceHandler.OnNeedConfigInstance += OnNeedConfigInstance;
     }
 
     protected override Task<SetStartedInstanceResponse> SendStartedInstanceVersionAsync()
     {
         // Config forwarding is attached here, when the started version is reported; each call adds
         // another handler.
-        _pluginInstanceHamdler.OnConfigChangedFromInstance += OnConfigChangedFromInstance;
-        return _serverConnector.SendStartedInstanceVersion(_pluginInstanceHamdler.InstanceVersion);
+        _pluginInstanceHandler.OnConfigChangedFromInstance += OnConfigChangedFromInstance;
+        return _serverConnector.SendStartedInstanceVersion(_pluginInstanceHandler.InstanceVersion);
     }
 
     protected override Task GetPluginsRepoUrls()
