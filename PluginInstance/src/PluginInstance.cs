@@ -93,13 +93,10 @@ namespace PluginInstance
 			PluginSettingsHelper.UpdateConfigFile(evnt.Config);
 			#endregion
 			#region init buttons and config
-			// The cast assumes the container maps IButtonsController to ButtonsService; another
-			// registration would throw here.
-			var buttons = (ButtonsService)DependencyInjectionHelper.GetService<IButtonsController>();
+			var buttons = DependencyInjectionHelper.GetService<IButtonsController>();
 			buttons.CreateButtons();
 			_subscriptions.Add(buttons);
-			var config = (ConfigService)DependencyInjectionHelper.GetService<IPluginConfig>();
-			config.Initialize();
+			DependencyInjectionHelper.GetService<IPluginConfig>().Initialize();
 			#endregion
 		}
 

@@ -112,13 +112,12 @@ namespace Get.Front.SamplePlugin.Abstractions
                 // range holds the current main plugin version (a null maximum means no upper
                 // bound), and that is not a preview unless previews are allowed. Example: keys
                 // 1.0, 1.2 and 2.0 where 2.0 needs a newer main plugin gives 1.2.
-                var maxUpdaterVersion = _rulesInfo.Updater
+                _updaterVersion = _rulesInfo.Updater
                     .Where(x => !x.Value.Depricated
                     && x.Value.MinMainPluginVersion <= SettingsHelper.MainPluginVersion
                     && (x.Value.MaxMainPluginVersion == null || SettingsHelper.MainPluginVersion <= x.Value.MaxMainPluginVersion)
                     && (!x.Value.IsPreview || SettingsHelper.AllowPreview))
                     .Max(x => x.Key);
-                _updaterVersion = maxUpdaterVersion;
                 // Max over Version keys returns null when no key passes the filter, so this check
                 // is where an empty match ends up.
                 if (_updaterVersion == null)
@@ -269,8 +268,7 @@ namespace Get.Front.SamplePlugin.Abstractions
             if (isContainsSdk && isSupportCurrentSDK == true)
                 return true;
 
-            string msg = $"[{instancePluginVersion}] unsupport current version SDK '{IikoHelper.CurrentSdkVersion}'";
-            _logger.Warn(msg);
+            _logger.Warn($"[{instancePluginVersion}] unsupport current version SDK '{IikoHelper.CurrentSdkVersion}'");
 
             return false;
         }

@@ -154,9 +154,8 @@ namespace Get.Front.SamplePlugin.Services
         private string GetDecodedString(string text)
         {
             // The text is turned into code page 1251 bytes, which are then read back as CP866.
-            var cp866 = Encoding.GetEncoding(1251).GetBytes(text);
-            var utf8 = Encoding.GetEncoding("CP866").GetString(cp866);
-            return utf8;
+            var bytes = Encoding.GetEncoding(1251).GetBytes(text);
+            return Encoding.GetEncoding("CP866").GetString(bytes);
         }
     }
 }

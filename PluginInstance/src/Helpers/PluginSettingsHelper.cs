@@ -54,7 +54,7 @@ namespace PluginInstance.Helpers
             {
                 var cfg = (ConfigService)DependencyInjectionHelper.GetService<IPluginConfig>();
 
-                var res = (ConfigParameter<string>)cfg.ConfigManager.GetParameter<string>(StaticDataHelper.PinParamName);
+                var res = cfg.ConfigManager.GetParameter<string>(StaticDataHelper.PinParamName);
                 // All() is true for an empty string, so an empty PIN passes this check.
                 if (!res.Value.All(char.IsDigit))
                 {

@@ -45,8 +45,7 @@ internal class RepositoryAutoUpdateService : AbstractUpdateService, IUpdateServi
     {
         using var externalServiceClient = DependencyInjectionHelper.GetScopedService<IExternalServiceClient>();
         var url = $"{SettingsHelper.MonitoringServiceUrl}/api/v1/plugins/{SamplePlugin.PluginId}/version/set/{_pluginInstanceHandler.InstanceVersion}";
-        var response = await externalServiceClient.Get<SetStartedInstanceResponse>(url);
-        return response;
+        return await externalServiceClient.Get<SetStartedInstanceResponse>(url);
     }
 
     protected override void TryInitExtended()
