@@ -67,7 +67,7 @@ namespace Get.Front.SamplePlugin.Services
                 // strings.
                 if (logCandidate.Contains($"\"{method}\"") && logCandidate.Contains($"\"{ConsoleAppMessageType.GET}\""))
                 {
-                    ConsoleAppMessageInfo? updaterMessageInfoResponse = JsonSerializer.Deserialize<ConsoleAppMessageInfo>(logCandidate, JsonHelper.JsonSerializerOptions);
+                    ConsoleAppMessageInfo updaterMessageInfoResponse = JsonSerializer.Deserialize<ConsoleAppMessageInfo>(logCandidate, JsonHelper.JsonSerializerOptions);
 
                     if (updaterMessageInfoResponse?.Data == null)
                     {

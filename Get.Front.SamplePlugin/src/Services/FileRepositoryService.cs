@@ -40,7 +40,7 @@ namespace Get.Front.SamplePlugin.Services
             _logger = logger;
             _httpClient = new HttpClient();
             // The Basic header is set once on the shared client and is sent with every request.
-            string encodedCredentials = Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes($"{"YOUR_USERNAME"}:{"YOUR_PASSWORD"}"));
+            string encodedCredentials = Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes("YOUR_USERNAME:YOUR_PASSWORD"));
             _httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", encodedCredentials);
         }
 

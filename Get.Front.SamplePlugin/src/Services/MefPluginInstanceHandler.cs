@@ -181,7 +181,7 @@ internal class MefPluginInstanceHandler : IPluginInstanceHandler, IDisposable
     /// Exceptions from any instance are logged rather than rethrown, so a failing instance cannot
     /// break the terminal's menu call; later instances in the loop are skipped.
     /// </summary>
-    public void Execute(ValueTuple<IViewManager, IReceiptPrinter> tuple)
+    public void Execute((IViewManager, IReceiptPrinter) tuple)
     {
         try
         {
