@@ -4,7 +4,6 @@ using Get.Front.SamplePlugin.EventArguments;
 using PluginInstance.Abstractions;
 using PluginInstance.Helpers;
 using PluginInstance.Handlers;
-using PluginInstance.Services;
 using PluginInstance.Properties;
 using Resto.Front.Api;
 using System;
